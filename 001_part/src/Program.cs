@@ -422,6 +422,11 @@ internal static class Program
             {
                 result.Address = objectAddress;
                 result.TypeName = objectType?.Name;
+                if (TryReadStaticPrimitive(staticField, domain, out object? text))
+                {
+                    result.Value = text;
+                }
+
                 return result;
             }
 
@@ -442,7 +447,7 @@ internal static class Program
             }
         }
 
-        // Reached for primitives, strings and a final struct segment. The value is filled in only
+        // Reached for primitives and a final struct segment. The value is filled in only
         // for element types the reader knows; otherwise the payload carries just address and type.
         result.Address = staticField.GetAddress(domain);
         result.TypeName = staticField.Type?.Name ?? staticField.ElementType.ToString();
@@ -485,7 +490,7 @@ internal static class Program
             {
                 // ClrObject compares to an address, so a zero here means the field holds null and
                 // the walk stops with an error rather than reading from address zero.
-                ClrObject child = field.ReadObject(currentAddress);
+                ClrObject child = field.ReadObject(currentAddress, interior: false);
                 if (child == 0)
                 {
                     result.Error = $"Null reference at field: {segments[i]}";
@@ -496,6 +501,10 @@ internal static class Program
                 {
                     result.Address = child;
                     result.TypeName = runtime.Heap.GetObjectType(child)?.Name;
+                    if (TryReadInstancePrimitive(field, currentAddress, out object? text))
+                    {
+                        result.Value = text;
+                    }
                     return result;
                 }
 
@@ -521,7 +530,7 @@ internal static class Program
 
                 // Once a struct is entered, the rest of the path is resolved inside it; that
                 // resolver switches back to this one if it meets an object reference.
-                ClrValueType valueType = field.ReadStruct(currentAddress);
+                ClrValueType valueType = field.ReadStruct(currentAddress, interior: false);
                 return ResolveValueTypePath(runtime, valueType, segments.Skip(i + 1).ToArray());
             }
 
@@ -701,43 +710,43 @@ internal static class Program
         switch (field.ElementType)
         {
             case ClrElementType.Boolean:
-                value = field.Read<bool>(obj);
+                value = field.Read<bool>(obj, interior: false);
                 return true;
             case ClrElementType.Char:
-                value = field.Read<char>(obj);
+                value = field.Read<char>(obj, interior: false);
                 return true;
             case ClrElementType.Int8:
-                value = field.Read<sbyte>(obj);
+                value = field.Read<sbyte>(obj, interior: false);
                 return true;
             case ClrElementType.UInt8:
-                value = field.Read<byte>(obj);
+                value = field.Read<byte>(obj, interior: false);
                 return true;
             case ClrElementType.Int16:
-                value = field.Read<short>(obj);
+                value = field.Read<short>(obj, interior: false);
                 return true;
             case ClrElementType.UInt16:
-                value = field.Read<ushort>(obj);
+                value = field.Read<ushort>(obj, interior: false);
                 return true;
             case ClrElementType.Int32:
-                value = field.Read<int>(obj);
+                value = field.Read<int>(obj, interior: false);
                 return true;
             case ClrElementType.UInt32:
-                value = field.Read<uint>(obj);
+                value = field.Read<uint>(obj, interior: false);
                 return true;
             case ClrElementType.Int64:
-                value = field.Read<long>(obj);
+                value = field.Read<long>(obj, interior: false);
                 return true;
             case ClrElementType.UInt64:
-                value = field.Read<ulong>(obj);
+                value = field.Read<ulong>(obj, interior: false);
                 return true;
             case ClrElementType.Float:
-                value = field.Read<float>(obj);
+                value = field.Read<float>(obj, interior: false);
                 return true;
             case ClrElementType.Double:
-                value = field.Read<double>(obj);
+                value = field.Read<double>(obj, interior: false);
                 return true;
             case ClrElementType.String:
-                value = field.ReadString(obj);
+                value = field.ReadString(obj, interior: false);
                 return true;
             default:
                 return false;
