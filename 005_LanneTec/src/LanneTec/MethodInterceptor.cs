@@ -283,9 +283,9 @@ namespace LanneTec
         {
             lock (_lock)
             {
-                // UnpatchSelf removes every patch owned by this Harmony id, including methods that
-                // other plugins patched under the same id.
-                _harmony.UnpatchSelf();
+                // UnpatchAll with this Harmony id removes every patch owned by the id, including
+                // methods that other plugins patched under the same id.
+                _harmony.UnpatchAll(HarmonyId);
                 _patchBindings.Clear();
 
                 foreach (var sub in _subscriptions.Values)

@@ -10,7 +10,7 @@ namespace UniversalMod.Shared
         /// <summary>
         /// The "warnings" key is left out when the list is null or empty.
         /// </summary>
-        internal static string BuildResponse(string command, JSONNode data, List<string> warnings)
+        internal static string BuildResponse(string command, JSONNode data, List<string> warnings = null)
         {
             var root = new JSONObject();
             root["command"] = command;
