@@ -348,7 +348,7 @@ namespace SydeLin
         {
             lock (_lock)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(HarmonyId);
                 _patchBindings.Clear();
                 foreach (var sub in _subscriptions.Values)
                 {
