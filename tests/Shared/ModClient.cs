@@ -56,8 +56,8 @@ public sealed class ModClient : IDisposable
         return Receive(m => (string?)m["command"] == command);
     }
 
-    /// <summary>Every message that arrives within the time given, with no frame run.</summary>
-    public List<JsonNode> Collect(string command, int milliseconds = 200)
+    /// <summary>Every message of the command (or of any, for null) that arrives within the time given, with no frame run.</summary>
+    public List<JsonNode> Collect(string? command, int milliseconds = 200)
     {
         var result = new List<JsonNode>();
         Thread.Sleep(milliseconds);
@@ -65,7 +65,7 @@ public sealed class ModClient : IDisposable
         {
             IPEndPoint? remote = null;
             JsonNode message = JsonNode.Parse(Encoding.UTF8.GetString(_udp.Receive(ref remote)))!;
-            if ((string?)message["command"] == command) result.Add(message);
+            if (command == null || (string?)message["command"] == command) result.Add(message);
         }
         return result;
     }
