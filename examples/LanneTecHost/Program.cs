@@ -1,7 +1,6 @@
 // BepInEx's and the game's part, and no more: builds the scene, adds each plugin of the mod's
 // assembly as BepInEx does, runs frames on the main thread, turns typed lines into game calls,
 // and destroys the plugin on "quit" or the end of input.
-using System.Collections.Concurrent;
 using System.Reflection;
 using BepInEx;
 
@@ -15,23 +14,6 @@ foreach (Type type in Assembly.Load("LanneTec").GetTypes())
     }
 }
 
-var lines = new BlockingCollection<string>();
-new Thread(() =>
-{
-    string? line;
-    while ((line = Console.ReadLine()) != null && line.Trim() != "quit") lines.Add(line);
-    lines.CompleteAdding();
-}) { IsBackground = true }.Start();
-
-Console.WriteLine("Type: damage Hero 10 | heal Sidekick 5 | quit");
-while (!lines.IsCompleted)
-{
-    while (lines.TryTake(out string? line))
-    {
-        if (!Game.World.Run(players, line)) Console.WriteLine("Unknown line: " + line);
-    }
-    UnityEngine.Frames.Step();
-    Thread.Sleep(16);
-}
+HostLoop.Run("damage Hero 10 | heal Sidekick 5 | quit", line => Game.World.Run(players, line), UnityEngine.Frames.Step);
 
 UnityEngine.Object.Destroy(manager);

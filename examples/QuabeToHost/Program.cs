@@ -1,7 +1,6 @@
 // The mod loader's and the engine's part, and no more: makes the main loop, calls the method that
 // the mod's [ModInitializer] class names, runs frames on the main thread, turns typed lines into
 // game calls, and ends the tree on "quit" or the end of input.
-using System.Collections.Concurrent;
 using System.Reflection;
 using Godot;
 using MegaCrit.Sts2.Core.Commands;
@@ -21,30 +20,20 @@ var creatures = new List<Creature>
 foreach (Type type in Assembly.Load("QuabeTo").GetTypes())
 {
     var initializer = type.GetCustomAttribute<ModInitializerAttribute>();
-    type.GetMethod(initializer?.InitializerMethod ?? "", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.Invoke(null, null);
-}
-
-var lines = new BlockingCollection<string>();
-new Thread(() =>
-{
-    string? line;
-    while ((line = Console.ReadLine()) != null && line.Trim() != "quit") lines.Add(line);
-    lines.CompleteAdding();
-}) { IsBackground = true }.Start();
-
-Console.WriteLine("Type: hit Cultist 6 | kill Cultist | quit");
-while (!lines.IsCompleted)
-{
-    while (lines.TryTake(out string? line))
+    if (initializer != null)
     {
-        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        Creature? creature = words.Length >= 2 ? creatures.Find(c => c.Name == words[1]) : null;
-        if (creature != null && words[0] == "kill" && words.Length == 2) CreatureCmd.Kill(creature);
-        else if (creature != null && words[0] == "hit" && words.Length == 3 && int.TryParse(words[2], out int amount)) creature.LoseHp(amount);
-        else Console.WriteLine("Unknown line: " + line);
+        type.GetMethod(initializer.InitializerMethod, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
     }
-    tree.Step(1 / 60.0);
-    Thread.Sleep(16);
 }
+
+HostLoop.Run("hit Cultist 6 | kill Cultist | quit", line =>
+{
+    string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    Creature? creature = words.Length >= 2 ? creatures.Find(c => c.Name == words[1]) : null;
+    if (creature != null && words[0] == "kill" && words.Length == 2) CreatureCmd.Kill(creature);
+    else if (creature != null && words[0] == "hit" && words.Length == 3 && int.TryParse(words[2], out int amount)) creature.LoseHp(amount);
+    else return false;
+    return true;
+}, () => tree.Step(1 / 60.0));
 
 tree.Quit();

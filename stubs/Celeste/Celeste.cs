@@ -55,7 +55,7 @@ namespace Celeste
         public bool Dead { get; private set; }
 
         /// <summary>Gives null when no death happens: the player is already dead.</summary>
-        public PlayerDeadBody? Die(Vector2 direction, bool evenIfInvincible = false, bool registerDeathInStats = true)
+        public PlayerDeadBody Die(Vector2 direction, bool evenIfInvincible = false, bool registerDeathInStats = true)
         {
             On.Celeste.Player.orig_Die call = (self, d, e, r) => self.DieBody();
             foreach (var hook in On.Celeste.Player.Attached(On.Celeste.Player.DieHooks))
@@ -88,7 +88,7 @@ namespace Celeste
             call(this);
         }
 
-        private PlayerDeadBody? DieBody()
+        private PlayerDeadBody DieBody()
         {
             if (Dead) return null;
             Dead = true;
@@ -101,8 +101,8 @@ namespace On.Celeste
 {
     public static class Player
     {
-        public delegate global::Celeste.PlayerDeadBody? orig_Die(global::Celeste.Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
-        public delegate global::Celeste.PlayerDeadBody? hook_Die(orig_Die orig, global::Celeste.Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
+        public delegate global::Celeste.PlayerDeadBody orig_Die(global::Celeste.Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
+        public delegate global::Celeste.PlayerDeadBody hook_Die(orig_Die orig, global::Celeste.Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
         public delegate void orig_ClimbBegin(global::Celeste.Player self);
         public delegate void hook_ClimbBegin(orig_ClimbBegin orig, global::Celeste.Player self);
         public delegate void orig_DashBegin(global::Celeste.Player self);
