@@ -14,7 +14,7 @@ public sealed class ModuleTests
     {
         var client = new ModClient(PortFile, () => { });
         client.Send("hello");
-        Thread.Sleep(100);
+        Thread.Sleep(200);
         return client;
     }
 
