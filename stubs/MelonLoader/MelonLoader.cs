@@ -12,14 +12,10 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     public abstract class MelonMod
@@ -58,8 +54,6 @@ namespace MelonLoader
             public void Msg(string text) => Console.WriteLine($"[{_name}] {text}");
 
             public void Warning(string text) => Console.WriteLine($"[{_name}] [WARNING] {text}");
-
-            public void Error(string text) => Console.WriteLine($"[{_name}] [ERROR] {text}");
         }
     }
 }

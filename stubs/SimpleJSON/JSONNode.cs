@@ -18,7 +18,6 @@ namespace SimpleJSON
         public virtual bool IsBoolean { get { return false; } }
         public virtual bool IsObject { get { return false; } }
         public virtual bool IsArray { get { return false; } }
-        public virtual bool IsNull { get { return false; } }
         public virtual bool HasKey(string key) { return false; }
         public virtual double AsDouble { get { double d; return double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : 0; } }
         public int AsInt { get { return (int)AsDouble; } }
@@ -269,7 +268,6 @@ namespace SimpleJSON
     {
         private static readonly JSONNull Instance = new JSONNull();
         public static JSONNull CreateOrGet() { return Instance; }
-        public override bool IsNull { get { return true; } }
         public override string Value { get { return "null"; } }
         internal override void Write(StringBuilder sb) { sb.Append("null"); }
     }

@@ -64,7 +64,6 @@ namespace MegaCrit.Sts2.Core.Entities.Creatures
         public CombatSide Side { get; set; }
         public bool IsPlayer => Player != null;
         public ulong NetId { get; set; }
-        public bool IsDead => CurrentHp <= 0;
 
         /// <summary>The player this creature is, for a player's creature.</summary>
         public Player? Player { get; set; }

@@ -86,8 +86,6 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>() => GetComponents<T>().FirstOrDefault();
-
         public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
 
         internal override void OnDestroyed()
@@ -112,8 +110,6 @@ namespace UnityEngine
         }
 
         internal void Attach(GameObject owner) => gameObject = owner;
-
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
 
         internal override void OnDestroyed()
         {
@@ -154,8 +150,6 @@ namespace UnityEngine
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
 
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
-
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>
@@ -166,7 +160,6 @@ namespace UnityEngine
     {
         public static void Step()
         {
-            Time.frameCount++;
             foreach (var behaviour in Object.FindObjectsOfType<MonoBehaviour>())
             {
                 if (behaviour != null) Send(behaviour, "Update");
