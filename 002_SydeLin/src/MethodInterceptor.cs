@@ -176,7 +176,8 @@ namespace SydeLin
                 }
 
                 // Replace only after every target resolved successfully. This preserves the previous
-                // subscription on a failed Subscribe call while making idempotent retries safe.
+                // subscription when a target fails to resolve while making idempotent retries safe; a
+                // patch that fails below leaves no subscription under the id.
                 bool replaced = _subscriptions.ContainsKey(id);
                 // The old subscription's bindings are dropped before the new ones are added. A
                 // method shared by the old and new configuration loses its last binding here, is
@@ -217,9 +218,13 @@ namespace SydeLin
                             catch (Exception ex)
                             {
                                 // The empty binding list created just above is removed so that a
-                                // later Subscribe for this method tries to patch it again.
+                                // later Subscribe for this method tries to patch it again. The new
+                                // subscription is registered first, so that the cleanup finds it and
+                                // drops the bindings and patches of the methods patched before this one.
                                 _patchBindings.Remove(method);
+                                _subscriptions[id] = sub;
                                 RemoveSubscriptionBindings(id);
+                                RebuildSnapshot();
                                 return BuildErrorResponse(CmdSubscribe, id,
                                     $"Patch {method.DeclaringType?.FullName}.{method.Name} 失败: {ex.Message}");
                             }

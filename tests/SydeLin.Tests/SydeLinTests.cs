@@ -20,6 +20,11 @@ public class Target : MonoBehaviour
     }
 }
 
+public abstract class Shape
+{
+    public abstract void Draw();
+}
+
 /// <summary>A scene Root/A and Root/B, each with a Target, and the mod initialised as MelonLoader does.</summary>
 public sealed class SydeLinTests : IDisposable
 {
@@ -146,6 +151,18 @@ public sealed class SydeLinTests : IDisposable
         string first = SubscribeTo(target)!.ToJsonString();
 
         Assert.Equal(first, SubscribeTo(target)!.ToJsonString());
+        Assert.Single(EventsAfterCalls());
+    }
+
+    [Fact]
+    public void AFailedPatchUndoesTheSubscribesEarlierPatches()
+    {
+        string hit = """{"methodName":"Hit","selector":{"componentName":"SydeLin.Tests.Target","gameObjectName":"A"}}""";
+        JsonNode? reply = SubscribeTo(hit + """,{"methodName":"Draw","selector":{"componentName":"SydeLin.Tests.Shape"}}""");
+
+        Assert.StartsWith("Patch SydeLin.Tests.Shape.Draw", (string?)reply!["data"]!["error"]);
+        Assert.Empty(EventsAfterCalls());
+        SubscribeTo(hit);
         Assert.Single(EventsAfterCalls());
     }
 
