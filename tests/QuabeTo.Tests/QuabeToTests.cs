@@ -21,6 +21,11 @@ public static class Targets
     }
 }
 
+public abstract class Shape
+{
+    public abstract void Draw();
+}
+
 /// <summary>The engine's main loop with the mod initialised, a player and an enemy.</summary>
 public sealed class QuabeToTests : IDisposable
 {
@@ -143,5 +148,21 @@ public sealed class QuabeToTests : IDisposable
     public void UnresolvableTargetsAreRefused(string rootType, string kind, string error)
     {
         Assert.Equal(error, (string?)Subscribe(rootType, "LoseHp", kind: kind)!["data"]!["error"]);
+    }
+
+    [Fact]
+    public void AFailedPatchUndoesTheSubscribesEarlierPatches()
+    {
+        JsonNode? reply = _client.Request($$$$"""
+            {"command":"subscribe-method-intercept","args":{"id":"q","targets":[{"selector":{"rootType":"{{{{CreatureType}}}}","member":{"kind":"method","name":"LoseHp"}}},
+             {"selector":{"rootType":"QuabeTo.Tests.Shape","member":{"kind":"method","name":"Draw"}}}]}}
+            """, "subscribe-method-intercept");
+
+        Assert.StartsWith("Patch QuabeTo.Tests.Shape.Draw", (string?)reply!["data"]!["error"]);
+        _enemy.LoseHp(1);
+        Assert.Empty(Events());
+        Subscribe(CreatureType, "LoseHp");
+        _enemy.LoseHp(1);
+        Assert.Single(Events());
     }
 }

@@ -110,10 +110,25 @@ namespace QuabeTo
                             PatchBindings[methodInfo] = bindings;
 
                             // 同一个方法首次被订阅时只挂一次原生 Patch；后续所有订阅都走反向索引分发。
-                            harmony.Patch(
-                                methodInfo,
-                                prefix: new HarmonyMethod(PrefixMethod),
-                                postfix: new HarmonyMethod(PostfixMethod));
+                            try
+                            {
+                                harmony.Patch(
+                                    methodInfo,
+                                    prefix: new HarmonyMethod(PrefixMethod),
+                                    postfix: new HarmonyMethod(PostfixMethod));
+                            }
+                            catch (Exception ex)
+                            {
+                                // The empty binding list is taken out again so that a later
+                                // subscribe patches this method afresh, and the subscription is
+                                // registered so that the cleanup drops the bindings and patches of
+                                // the methods patched before this one.
+                                PatchBindings.Remove(methodInfo);
+                                Subscriptions[id] = subscription;
+                                RemoveSubscriptionBindings(id);
+                                return BuildErrorResponse(CmdSubscribe, id,
+                                    $"Patch {methodInfo.DeclaringType?.FullName}.{methodInfo.Name} 失败: {ex.Message}");
+                            }
 
                             PluginLog.Info($"已打补丁: {methodInfo.DeclaringType?.FullName}.{methodInfo.Name}");
                         }
