@@ -23,9 +23,10 @@ namespace SydeLin
             if (go == null) return false;
 
             var match = FuncPattern.Match(expr);
-            if (match.Success)
+            // Only RegExpFullPath is a function; a clone's "Enemy(Clone)" is a plain name.
+            if (match.Success && match.Groups[1].Value == "RegExpFullPath")
             {
-                return match.Groups[1].Value == "RegExpFullPath" && Regex.IsMatch(GetHierarchyPath(go), match.Groups[2].Value);
+                return Regex.IsMatch(GetHierarchyPath(go), match.Groups[2].Value);
             }
 
             return ReadProperty(go, "name") as string == expr;

@@ -103,6 +103,21 @@ public sealed class LanneTecTests : IDisposable
         }
     }
 
+    [Fact]
+    public void AClonesNameIsAPlainName()
+    {
+        Target clone = AddTarget("A(Clone)");
+        clone.level = 9;
+        JsonNode? reply = _client.Request($$$"""
+            {"command":"fetch-value-by-selector","args":{"selector":{"gameObjectName":"A(Clone)","componentName":"{{{Component}}}"},"paths":["level"]}}
+            """, "fetch-value-by-selector");
+        Assert.Equal(9, (int)reply!["data"]!["level"]!);
+
+        Subscribe(""","gameObjectName":"A(Clone)" """);
+        clone.Hit(1, "x");
+        Assert.Equal(["A(Clone)"], EventsAfterCalls());
+    }
+
     [Theory]
     [InlineData("""{"command":"fetch-value-by-selector"}""", "缺少 args")]
     [InlineData("""{"command":"fetch-value-by-selector","args":{"paths":["level"]}}""", "缺少 selector")]

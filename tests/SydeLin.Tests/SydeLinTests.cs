@@ -128,6 +128,17 @@ public sealed class SydeLinTests : IDisposable
         Assert.Null(reply["warnings"]);
     }
 
+    [Fact]
+    public void AClonesNameIsAPlainName()
+    {
+        AddTarget("A(Clone)", 9, "clone");
+        JsonNode? reply = _client.Request("""
+            {"command":"fetch-value-by-selector","args":{"paths":["label"],"selector":{"gameObjectName":"A(Clone)","componentName":"SydeLin.Tests.Target"}}}
+            """, "fetch-value-by-selector");
+
+        Assert.Equal("clone", (string?)reply!["data"]!["label"]);
+    }
+
     [Theory]
     [InlineData("""{"targets":[{"methodName":"Hit","selector":{}}]}""", "缺少 id")]
     [InlineData("""{"id":"s1"}""", "缺少 targets")]

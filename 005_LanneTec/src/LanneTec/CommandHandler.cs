@@ -283,8 +283,9 @@ namespace LanneTec
         /// <summary>
         /// Any expression ending in ")" takes this form, because the name group is lazy and the
         /// argument group is greedy. For "RegExpFullPath(^UI/(A|B)$)" the name is "RegExpFullPath"
-        /// and the pattern is "^UI/(A|B)$". A plain name such as "Enemy(Clone)" is read as function
-        /// "Enemy".
+        /// and the pattern is "^UI/(A|B)$". Only RegExpFullPath is a function: any other name before
+        /// the parentheses, as in the "Enemy(Clone)" that Unity gives every instantiated clone, is
+        /// part of a plain name.
         /// </summary>
         private static readonly System.Text.RegularExpressions.Regex FuncPattern =
             new System.Text.RegularExpressions.Regex(
@@ -298,10 +299,8 @@ namespace LanneTec
             {
                 string funcName = match.Groups[1].Value;
                 string pattern = match.Groups[2].Value;
-                // In Find, an unknown function name throws. Matches returns false instead.
                 if (funcName == "RegExpFullPath")
                     return FindByRegexFullPath(pattern);
-                throw new System.ArgumentException("未知的选择器函数: '" + funcName + "'");
             }
 
             var results = new System.Collections.Generic.List<GameObject>();
@@ -324,7 +323,8 @@ namespace LanneTec
             {
                 string funcName = match.Groups[1].Value;
                 string pattern = match.Groups[2].Value;
-                return funcName == "RegExpFullPath" && System.Text.RegularExpressions.Regex.IsMatch(GetHierarchyPath(go.transform), pattern);
+                if (funcName == "RegExpFullPath")
+                    return System.Text.RegularExpressions.Regex.IsMatch(GetHierarchyPath(go.transform), pattern);
             }
 
             return go.name == expr;
