@@ -31,6 +31,11 @@ public class Target : MonoBehaviour
     }
 }
 
+public abstract class Shape
+{
+    public abstract void Draw();
+}
+
 /// <summary>A scene Root/A and Root/B, each with a Target, and the plugin added as BepInEx does.</summary>
 public sealed class LanneTecTests : IDisposable
 {
@@ -164,6 +169,20 @@ public sealed class LanneTecTests : IDisposable
         Assert.NotNull(Subscribe(selectorExtras)!["data"]!["patchedMethods"]);
 
         Assert.Equal(expected, string.Join(",", EventsAfterCalls()));
+    }
+
+    [Fact]
+    public void AFailedPatchUndoesTheSubscribesEarlierPatches()
+    {
+        JsonNode? reply = _client.Request($$$"""
+            {"command":"subscribe-method-intercept","args":{"id":"s1","targets":[{"methodName":"Hit","selector":{"componentName":"{{{Component}}}","gameObjectName":"A"}},
+             {"methodName":"Draw","selector":{"componentName":"LanneTec.Tests.Shape"}}]}}
+            """, "subscribe-method-intercept");
+
+        Assert.StartsWith("Patch LanneTec.Tests.Shape.Draw", (string?)reply!["data"]!["error"]);
+        Assert.Empty(EventsAfterCalls());
+        Subscribe(""","gameObjectName":"A" """);
+        Assert.Equal(["A"], EventsAfterCalls());
     }
 
     [Fact]

@@ -147,8 +147,11 @@ namespace LanneTec
                             {
                                 // The empty binding list is taken out again, so that a later
                                 // subscribe patches this method afresh instead of finding an entry
-                                // with no patch behind it.
+                                // with no patch behind it. The subscription is registered first, so
+                                // that the cleanup drops the bindings and patches of the methods
+                                // patched before this one.
                                 _patchBindings.Remove(method);
+                                _subscriptions[id] = subscription;
                                 RemoveSubscriptionBindings(id);
                                 return BuildErrorResponse(CmdSubscribe, id,
                                     $"Patch {method.DeclaringType?.FullName}.{method.Name} 失败: {ex.Message}");
