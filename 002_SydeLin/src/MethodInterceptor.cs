@@ -19,7 +19,8 @@ namespace SydeLin
         private const string CmdSubscribe = "subscribe-method-intercept";
         private const string CmdUnsubscribe = "unsubscribe-method-intercept";
         private const string CmdEvent = "method-intercept-event";
-        private const int MaxUdpBytes = 65535;
+        // The largest UDP payload over IPv4: 65535 less the 8-byte UDP and 20-byte IP headers.
+        private const int MaxUdpBytes = 65507;
         private const int MaxFilterMismatchLogs = 10;
         private const int MaxFilterWarningsPerEvent = 4;
         private const int MaxPathMismatchLogs = 10;
@@ -134,9 +135,9 @@ namespace SydeLin
             // maxDepth defaults to 1 and limits how deep argument and path values are serialized.
             int maxDepth = JsonHelper.GetInt(args, "maxDepth", 1);
             // maxEventsPerFrame defaults to 50 and caps how many queued events TryFlushEvents
-            // sends for this subscription per call. A value of 0 or less means nothing is ever
-            // sent.
-            int maxEventsPerFrame = JsonHelper.GetInt(args, "maxEventsPerFrame", 50);
+            // sends for this subscription per call. It is at least 1, so that queued events are
+            // always drained.
+            int maxEventsPerFrame = Math.Max(1, JsonHelper.GetInt(args, "maxEventsPerFrame", 50));
             // The fingerprint is the serialized request text, so it matches only a byte-identical
             // request.
             string fingerprint = args.ToString();
@@ -323,7 +324,7 @@ namespace SydeLin
                     eventData["args"] = argsNode;
 
                     string eventMessage = JsonHelper.BuildResponse(CmdEvent, eventData, null);
-                    // The size check measures UTF-8 bytes, not characters, because the 65535 limit
+                    // The size check measures UTF-8 bytes, not characters, because the limit
                     // applies to the encoded datagram. An oversized event is replaced by an error
                     // event that names the method, so the controller still learns that the call
                     // happened.

@@ -33,7 +33,8 @@ namespace LanneTec
         private const string CmdUnsubscribe = "unsubscribe-method-intercept";
         private const string CmdEvent = "method-intercept-event";
 
-        private const int MaxUdpBytes = 65535;
+        // The largest UDP payload over IPv4: 65535 less the 8-byte UDP and 20-byte IP headers.
+        private const int MaxUdpBytes = 65507;
         private const int MaxFilterMismatchLogs = 10;
         private const int MaxFilterWarningsPerEvent = 4;
         private const int MaxPathMismatchLogs = 10;
@@ -62,10 +63,10 @@ namespace LanneTec
                 return BuildErrorResponse(CmdSubscribe, id, "缺少 targets");
             }
 
-            // maxDepth and maxEventsPerFrame are used as given. A value of 0 or less for
-            // maxEventsPerFrame means no events are ever sent.
+            // maxDepth is used as given. maxEventsPerFrame is at least 1, so that queued events
+            // are always drained.
             int maxDepth = JsonHelper.GetInt(args, "maxDepth", 1);
-            int maxEventsPerFrame = JsonHelper.GetInt(args, "maxEventsPerFrame", 50);
+            int maxEventsPerFrame = Math.Max(1, JsonHelper.GetInt(args, "maxEventsPerFrame", 50));
             string configurationFingerprint = args.ToString();
 
             lock (_lock)

@@ -81,9 +81,17 @@ internal sealed class UdpServer
         // Cleared before closing the socket so the receive loop treats the resulting exception as
         // shutdown and exits without logging a warning.
         _running = false;
+        // A port file write that the timer has already started is waited for, so it cannot
+        // recreate the file after the delete below.
+        using (var timerDone = new ManualResetEvent(false))
+        {
+            if (_portFileTimer is not null && _portFileTimer.Dispose(timerDone))
+            {
+                timerDone.WaitOne();
+            }
+        }
         try
         {
-            _portFileTimer?.Dispose();
             // Closing the socket unblocks the pending Receive call, which is how the background
             // thread is made to leave its loop.
             _udp?.Close();

@@ -74,9 +74,15 @@ namespace UniversalMod.Shared
             // Clear the flag before closing the socket, so the exception thrown inside Receive is
             // taken as shutdown rather than logged.
             _running = false;
+            // A port file write that the timer has already started is waited for, so it cannot
+            // recreate the file after the delete below.
+            using (var timerDone = new ManualResetEvent(false))
+            {
+                if (_portFileTimer != null && _portFileTimer.Dispose(timerDone))
+                    timerDone.WaitOne();
+            }
             try
             {
-                _portFileTimer?.Dispose();
                 _udp?.Close();
                 if (_portFilePath != null && File.Exists(_portFilePath))
                     File.Delete(_portFilePath);

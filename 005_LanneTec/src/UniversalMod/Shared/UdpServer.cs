@@ -63,7 +63,13 @@ namespace UniversalMod.Shared
             // Cleared before Close so the exceptions Close causes in a blocked Receive end the
             // loop quietly instead of being logged.
             _running = false;
-            try { _portFileTimer?.Dispose(); _udp?.Close(); if (_portFilePath != null && File.Exists(_portFilePath)) File.Delete(_portFilePath); }
+            // A port file write that the timer has already started is waited for, so it cannot
+            // recreate the file after the delete below.
+            using (var timerDone = new ManualResetEvent(false))
+            {
+                if (_portFileTimer != null && _portFileTimer.Dispose(timerDone)) timerDone.WaitOne();
+            }
+            try { _udp?.Close(); if (_portFilePath != null && File.Exists(_portFilePath)) File.Delete(_portFilePath); }
             catch (Exception ex) { _logWarn("停止 UDP 服务器时出现异常: " + ex.Message); }
         }
 
