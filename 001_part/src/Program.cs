@@ -11,7 +11,9 @@ internal static class Program
     /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        // A float or double field may hold NaN or an infinity, which plain JSON numbers cannot carry.
+        NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals
     };
 
     public static int Main(string[] args)

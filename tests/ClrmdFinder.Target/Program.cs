@@ -1,5 +1,5 @@
-// A .NET process for ClrmdFinder to read: known instances, a static field, a struct field and
-// a string field. It prints "ready" and lives until a line arrives on standard input.
+// A .NET process for ClrmdFinder to read: known instances, a static field, a struct field,
+// a string field and a NaN. It prints "ready" and lives until a line arrives on standard input.
 namespace Demo;
 
 public struct Stats
@@ -20,6 +20,7 @@ public sealed class Game
 
     public string Title = "";
     public int Score;
+    public double Ratio = double.NaN;
     public Stats Stats;
     public Player? Player;
 

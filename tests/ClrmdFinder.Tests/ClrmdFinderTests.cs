@@ -94,6 +94,10 @@ public sealed class ClrmdFinderTests(TargetProcess target) : IClassFixture<Targe
         var (_, titles, _) = RunOnTarget("--type", "Demo.Game", "--field", "Title");
         List<string?> values = titles.EnumerateArray().Select(i => i.GetProperty("result").GetProperty("value").GetString()).ToList();
         Assert.Equal(["Game0", "Game1", "Game2"], values.Order());
+
+        var (ratioCode, ratios, _) = RunOnTarget("--type", "Demo.Game", "--field", "Ratio");
+        Assert.Equal(0, ratioCode);
+        Assert.All(ratios.EnumerateArray(), item => Assert.Equal("NaN", item.GetProperty("result").GetProperty("value").GetString()));
     }
 
     [Fact]
