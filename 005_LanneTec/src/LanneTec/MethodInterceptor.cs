@@ -325,9 +325,9 @@ namespace LanneTec
                 bindings = new List<PatchBinding>(bindings);
             }
 
-            // 惰性求值 instanceName / goName：仅在处理第一个 binding 时计算一次。
+            // 惰性求值 instanceName / instanceGameObject：仅在处理第一个 binding 时计算一次。
             string instanceName = null;
-            GameObject goName = null;
+            GameObject instanceGameObject = null;
             bool goEvaluated = false;
 
             foreach (PatchBinding binding in bindings)
@@ -339,22 +339,22 @@ namespace LanneTec
                     if (__instance is Component comp)
                     {
                         // Accessing gameObject on a destroyed Component can throw, and the
-                        // exception is swallowed here. goName then stays null, and any binding
-                        // that needs a path is skipped.
-                        try { goName = comp.gameObject; } catch { }
+                        // exception is swallowed here. instanceGameObject then stays null, and any
+                        // binding that needs a path is skipped.
+                        try { instanceGameObject = comp.gameObject; } catch { }
                     }
                 }
 
                 if (binding.GameObjectName != null)
                 {
-                    if (goName == null || !GameObjectFinder.Matches(goName, binding.GameObjectName))
+                    if (instanceGameObject == null || !GameObjectFinder.Matches(instanceGameObject, binding.GameObjectName))
                     {
                         // 路径 mismatch 分支纳入 10 条上限，
                         // 否则 prefix 高频命中时会无限刷日志。
-                        if (goName != null && _pathMismatchLogCount < MaxPathMismatchLogs)
+                        if (instanceGameObject != null && _pathMismatchLogCount < MaxPathMismatchLogs)
                         {
                             _pathMismatchLogCount++;
-                            Plugin.Log.LogWarning($"[Intercept] 路径不匹配: expected='{binding.GameObjectName}', actual='{GameObjectFinder.GetHierarchyPath(goName.transform)}'");
+                            Plugin.Log.LogWarning($"[Intercept] 路径不匹配: expected='{binding.GameObjectName}', actual='{GameObjectFinder.GetHierarchyPath(instanceGameObject.transform)}'");
                             // The notice that the cap has been reached is written exactly once, on
                             // the call that brings the count to the limit.
                             if (_pathMismatchLogCount == MaxPathMismatchLogs)
@@ -935,8 +935,8 @@ namespace LanneTec
             }
 
             // 复合类型 / 集合 / GameObject / Component 等走 ObjectSerializer.Serialize
-            var visited = new List<string>();
-            return ObjectSerializer.Serialize(arg, maxDepth, visited, "arg");
+            var warnings = new List<string>();
+            return ObjectSerializer.Serialize(arg, maxDepth, warnings, "arg");
         }
 
         private static string GetInstanceName(object instance)
