@@ -154,7 +154,6 @@ namespace LanneTec
             try
             {
                 var warnings = new List<string>();
-                Component component;
 
                 // On a miss, the search runs on every tick that passes the throttle until both the
                 // object and the component are found. Nothing is cached while either is missing.
@@ -196,7 +195,6 @@ namespace LanneTec
                     Plugin.Log.LogInfo($"[{System.DateTime.Now:HH:mm:ss.fff}] 已找到并缓存组件: {gameObjectName}/{componentName}");
                 }
 
-                component = cachedComponent;
                 var results = new SimpleJSON.JSONObject();
                 // Each path is isolated. A path that throws becomes null with a warning, and the
                 // other paths are still sent.
@@ -204,7 +202,7 @@ namespace LanneTec
                 {
                     try
                     {
-                        object value = ObjectSerializer.ResolveDeepPath(component, path, warnings);
+                        object value = ObjectSerializer.ResolveDeepPath(cachedComponent, path, warnings);
                         results[path] = ObjectSerializer.Serialize(value, maxDepth, warnings, path);
                     }
                     catch (Exception ex)

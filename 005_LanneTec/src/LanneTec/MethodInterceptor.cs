@@ -851,9 +851,8 @@ namespace LanneTec
             if (parameterTypeNames == null || parameterTypeNames.Count == 0)
             {
                 // Without parameter types, every overload with that name is returned, both
-                // instance and static, and all of them get patched. Inherited methods are not
-                // included because DeclaredOnly is not set, but private base members are not
-                // returned.
+                // instance and static, and all of them get patched. DeclaredOnly is not set, so
+                // inherited instance methods are included too, except a base class's private ones.
                 return type.GetMethods(flags).Where(method => method.Name == methodName).ToList();
             }
 
@@ -929,7 +928,7 @@ namespace LanneTec
                 }
                 catch
                 {
-                    obj["name"] = (JSONNode)null;
+                    obj["name"] = null;
                 }
                 return obj;
             }
