@@ -45,12 +45,12 @@ namespace SydeLin
             string command = JsonHelper.GetString(root, "command");
             if (command == CmdSubscribeIntercept || command == CmdUnsubscribeIntercept)
             {
-                var iArgs = JsonHelper.GetObject(root, "args");
-                string iResponse;
-                if (iArgs == null) iResponse = JsonHelper.BuildError(command, "缺少 args");
-                else if (command == CmdSubscribeIntercept) iResponse = MethodInterceptor.Subscribe(iArgs);
-                else iResponse = MethodInterceptor.Unsubscribe(iArgs);
-                try { server.Send(iResponse); }
+                var interceptArgs = JsonHelper.GetObject(root, "args");
+                string interceptResponse;
+                if (interceptArgs == null) interceptResponse = JsonHelper.BuildError(command, "缺少 args");
+                else if (command == CmdSubscribeIntercept) interceptResponse = MethodInterceptor.Subscribe(interceptArgs);
+                else interceptResponse = MethodInterceptor.Unsubscribe(interceptArgs);
+                try { server.Send(interceptResponse); }
                 catch (Exception ex) { Plugin.Instance.LogWarn($"[{DateTime.Now:HH:mm:ss.fff}] 发送拦截响应失败: {ex.Message}"); }
                 return;
             }

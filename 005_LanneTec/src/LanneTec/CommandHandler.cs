@@ -64,21 +64,21 @@ namespace LanneTec
             // unchanged.
             if (command == CmdSubscribeIntercept || command == CmdUnsubscribeIntercept)
             {
-                var iArgs = JsonHelper.GetObject(root, "args");
-                string iResponse;
+                var interceptArgs = JsonHelper.GetObject(root, "args");
+                string interceptResponse;
                 if (command == CmdSubscribeIntercept)
                 {
-                    iResponse = iArgs == null
+                    interceptResponse = interceptArgs == null
                         ? JsonHelper.BuildError(CmdSubscribeIntercept, "缺少 args")
-                        : MethodInterceptor.Subscribe(iArgs);
+                        : MethodInterceptor.Subscribe(interceptArgs);
                 }
                 else
                 {
-                    iResponse = iArgs == null
+                    interceptResponse = interceptArgs == null
                         ? JsonHelper.BuildError(CmdUnsubscribeIntercept, "缺少 args")
-                        : MethodInterceptor.Unsubscribe(iArgs);
+                        : MethodInterceptor.Unsubscribe(interceptArgs);
                 }
-                try { server.Send(iResponse); }
+                try { server.Send(interceptResponse); }
                 catch (Exception ex) { Plugin.Log.LogError($"[{System.DateTime.Now:HH:mm:ss.fff}] 发送拦截响应失败: {ex.Message}"); }
                 return;
             }
