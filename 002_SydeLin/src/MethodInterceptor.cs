@@ -1088,13 +1088,13 @@ namespace SydeLin
             var candidates = new List<string> { fullName };
             var seen = new HashSet<string>(candidates, StringComparer.Ordinal);
 
-            string flat = BuildIl2CppTypeNameAlternate(fullName);
-            AddTypeCandidate(candidates, seen, flat);
+            string alternate = BuildIl2CppTypeNameAlternate(fullName);
+            AddTypeCandidate(candidates, seen, alternate);
 
             if (fullName.Contains("."))
             {
                 AddNestedDotToPlusVariants(candidates, seen, fullName);
-                AddNestedDotToPlusVariants(candidates, seen, flat);
+                AddNestedDotToPlusVariants(candidates, seen, alternate);
             }
             return candidates;
         }
