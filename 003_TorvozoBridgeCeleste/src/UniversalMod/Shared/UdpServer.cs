@@ -162,12 +162,12 @@ internal sealed class UdpServer
             try
             {
                 // Receive overwrites this endpoint with the sender's address.
-                var any = new IPEndPoint(IPAddress.Any, 0);
-                var bytes = _udp.Receive(ref any);
+                var remote = new IPEndPoint(IPAddress.Any, 0);
+                var bytes = _udp.Receive(ref remote);
                 // Each received datagram replaces the reply target, so Send always answers whoever
                 // sent the most recent packet; before any packet arrives there is no target and
                 // Send drops messages.
-                _clientEndpoint = any;
+                _clientEndpoint = remote;
 
                 var raw = Encoding.UTF8.GetString(bytes);
                 // Empty or whitespace-only datagrams still update the reply endpoint but are not
