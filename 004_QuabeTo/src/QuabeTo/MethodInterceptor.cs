@@ -312,7 +312,7 @@ namespace QuabeTo
         /// </summary>
         private static bool ShouldHandleInPostfix(MethodBase originalMethod)
         {
-            // 当前首个验证需求点固定为：CreatureCmd.Kill 仅在真正死亡提交时记一次。
+            // CreatureCmd.Kill 仅在真正死亡提交时记一次。
             return string.Equals(originalMethod.DeclaringType?.FullName, "MegaCrit.Sts2.Core.Commands.CreatureCmd", StringComparison.Ordinal)
                 && string.Equals(originalMethod.Name, "Kill", StringComparison.Ordinal);
         }
@@ -400,7 +400,7 @@ namespace QuabeTo
                 return jsonArray;
             }
 
-            // 对复杂对象只导出当前验证所需的少量高价值字段，
+            // 对复杂对象只导出少量高价值字段，
             // 避免把整个 Unity/Godot 对象图打包进事件流。
             JsonObject jsonObject = new JsonObject
             {
@@ -907,7 +907,6 @@ namespace QuabeTo
             if (type == null)
                 return new ResolvedTarget(null!, new List<Rule>(), $"未找到类型 '{rootType}'");
 
-            // 当前首个真实验证点是 CreatureCmd.Kill。
             // 跨 Godot/.NET 版本时方法重载数量可能变化，因此这里采用“按方法名收敛所有同名方法，再交由 Harmony 自动复制补丁”的策略。
             // 这样可以兼容像 Kill(__instance) 这种重载缺失场景，而不必每次新版本都手工枚举参数指纹。
             List<MethodInfo> methods = ResolveMethods(type, memberName);
