@@ -7,8 +7,8 @@ namespace QuabeTo
 {
     internal static class CommandHandler
     {
-        private const string CmdSubscribeIntercept = "subscribe-method-intercept";
-        private const string CmdUnsubscribeIntercept = "unsubscribe-method-intercept";
+        private const string CmdSubscribeIntercept = ProtocolConstants.SubscribeMethodIntercept;
+        private const string CmdUnsubscribeIntercept = ProtocolConstants.UnsubscribeMethodIntercept;
 
         /// <summary>
         /// Runs on the UDP receive thread. Every command, including a malformed one, gets exactly

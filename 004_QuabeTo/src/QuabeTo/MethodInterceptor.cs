@@ -8,9 +8,9 @@ namespace QuabeTo
 {
     internal static class MethodInterceptor
     {
-        private const string CmdSubscribe = "subscribe-method-intercept";
-        private const string CmdUnsubscribe = "unsubscribe-method-intercept";
-        private const string CmdEvent = "method-intercept-event";
+        private const string CmdSubscribe = UniversalMod.Shared.ProtocolConstants.SubscribeMethodIntercept;
+        private const string CmdUnsubscribe = UniversalMod.Shared.ProtocolConstants.UnsubscribeMethodIntercept;
+        private const string CmdEvent = UniversalMod.Shared.ProtocolConstants.MethodInterceptEvent;
         private const string HarmonyId = "com.torvozo.bridge.sts2";
 
         // 保存当前插件自己的 Harmony 实例引用，Prefix/Postfix 都依赖它存在。
