@@ -412,7 +412,7 @@ internal static class Program
 
         if (staticField.IsObjectReference)
         {
-            ulong objectAddress = (ulong)staticField.ReadObject(domain);
+            ulong objectAddress = staticField.ReadObject(domain);
             if (objectAddress == 0)
             {
                 result.Error = $"Null reference at static field: {segments[0]}";
